@@ -6,7 +6,7 @@ using System.Windows.Forms;
 
 internal class ZalroniaStart {
     private static void CleanPresence(string dir) {
-        string pid = Path.Combine(dir, "presence.ini");
+        string ini = Path.Combine(dir, "presence.ini");
         string exe = Path.GetFullPath(Path.Combine(dir, "L2HeinePresence.exe"));
         foreach (Process process in Process.GetProcessesByName("L2HeinePresence")) {
             using (process) {
@@ -26,7 +26,7 @@ internal class ZalroniaStart {
         // File.Delete does nothing when the file is absent, so a folder without the helper passes
         // through.
         File.Delete(exe);
-        File.Delete(pid);
+        File.Delete(ini);
     }
 
     private static void RefreshShortcuts() {
